@@ -101,7 +101,7 @@ namespace CoreLibDaemon
 
         private void Receive_Completed(object sender, SocketAsyncEventArgs e)
         {
-            if (e.BytesTransferred == 0)
+            if (e.BytesTransferred == 0 || e.SocketError != SocketError.Success)
             {
                 return;
             }
