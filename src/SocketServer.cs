@@ -95,11 +95,11 @@ namespace CoreLibDaemon
                 }else{
                 	StreamDataCheck(e);
                 }
+                count++;
                 if(!e.AcceptSocket.ReceiveAsync(e))
                 {
                     ProcessReceive(e);
                 }
-                count++;
             }else{
             	CloseClient(e);
             }
