@@ -64,7 +64,8 @@ namespace CoreLibDaemon
         }
 
         public void accetpEventArgs_Completed(object sender, SocketAsyncEventArgs e) {
-            ProcessAccept(e);
+            if (e.SocketError == SocketError.Success)
+                ProcessAccept(e);
         }
 
         public void ProcessAccept(SocketAsyncEventArgs e) {
@@ -219,6 +220,7 @@ namespace CoreLibDaemon
 
 		#region Dispose
         public void Dispose() {
+            serverSocket.Close();
 			GC.SuppressFinalize(this);
 		}
         #endregion
