@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace CoreLibDaemon.Tests
+{
+    public class SocketTests
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
+
+        /// <summary>
+        /// 在系统给出的空闲端口上启动服务端
+        /// </summary>
+        private static SocketServer Serve(out int port)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var server = new SocketServer("127.0.0.1", port);
+            server.Start();
+            return server;
+        }
+
+        private static SocketClient ConnectTo(int port)
+        {
+            var client = new SocketClient(1024);
+            var connected = new ManualResetEventSlim();
+            client.OnConnected = socket => connected.Set();
+            client.Connect(IPAddress.Loopback, port);
+            Assert.True(connected.Wait(Timeout));
+            return client;
+        }
+
+        /// <summary>
+        /// 服务端在收完一条消息后回复 "reply"，客户端记下收到的每一段
+        /// </summary>
+        private static SocketClient ConnectToReplyingServer(SocketServer server, int port, List<string> received)
+        {
+            server.OnReceiveComplete = e => e.AcceptSocket.Send(Encoding.ASCII.GetBytes("reply"));
+            var gotReply = new ManualResetEventSlim();
+            var client = ConnectTo(port);
+            client.OnReceive = e =>
+            {
+                lock (received)
+                {
+                    received.Add(Encoding.ASCII.GetString(e.Buffer, e.Offset, e.BytesTransferred));
+                }
+                gotReply.Set();
+            };
+            client.Send("[5]\r\nhello");
+            Assert.True(gotReply.Wait(Timeout));
+            return client;
+        }
+
+        [Fact]
+        public void ServerAcceptsClientAndRefusesSecondServerOnSamePort()
+        {
+            using var server = Serve(out int port);
+            EndPoint accepted = null;
+            var serverSaw = new ManualResetEventSlim();
+            server.OnConnect = endPoint => { accepted = endPoint; serverSaw.Set(); };
+            using var client = new SocketClient(1024);
+            Socket connectedSocket = null;
+            var clientSaw = new ManualResetEventSlim();
+            client.OnConnected = socket => { connectedSocket = socket; clientSaw.Set(); };
+
+            client.Connect(IPAddress.Loopback, port);
+
+            Assert.True(serverSaw.Wait(Timeout));
+            Assert.True(clientSaw.Wait(Timeout));
+            Assert.Equal(connectedSocket.LocalEndPoint, accepted);
+            Assert.True(client.IsConnected());
+
+            using var second = new SocketServer("127.0.0.1", port);
+            var error = Assert.Throws<Exception>(() => second.Start());
+            Assert.Equal("请绑定本机IP地址", error.Message);
+        }
+
+        [Fact]
+        public void ServerReassemblesFramedMessagesOneAfterAnother()
+        {
+            using var server = Serve(out int port);
+            var reads = new List<(long, string)>();
+            var completed = new SemaphoreSlim(0);
+            server.OnReceive = (e, total, bytes) =>
+            {
+                lock (reads)
+                {
+                    reads.Add((total, Encoding.ASCII.GetString(bytes, 0, (int)total)));
+                }
+            };
+            server.OnReceiveComplete = e => completed.Release();
+            using var client = ConnectTo(port);
+
+            client.Send("[5]\r\nhello");
+            Assert.True(completed.Wait(Timeout));
+            client.Send("[3]\r\nabc");
+            Assert.True(completed.Wait(Timeout));
+
+            Assert.Equal(new List<(long, string)> { (5, "hello"), (3, "abc") }, reads);
+        }
+
+        [Fact]
+        public void ServerReassemblesMessageLongerThanItsBuffer()
+        {
+            using var server = Serve(out int port);
+            var totals = new List<long>();
+            long bytesRead = 0;
+            int completions = 0;
+            var completed = new SemaphoreSlim(0);
+            server.OnReceive = (e, total, bytes) =>
+            {
+                lock (totals)
+                {
+                    totals.Add(total);
+                    bytesRead += e.BytesTransferred;
+                }
+            };
+            server.OnReceiveComplete = e => { Interlocked.Increment(ref completions); completed.Release(); };
+            using var client = ConnectTo(port);
+
+            client.Send("[100000]\r\n" + new string('x', 100000));
+            Assert.True(completed.Wait(Timeout));
+            Assert.True(totals.Count > 1);
+            Assert.All(totals, total => Assert.Equal(100000, total));
+            Assert.Equal(10 + 100000, bytesRead);
+
+            totals.Clear();
+            client.Send("[3]\r\nabc");
+            Assert.True(completed.Wait(Timeout));
+            Assert.Equal(new List<long> { 3 }, totals);
+            Assert.Equal(2, completions);
+        }
+
+        [Fact]
+        public void ClientSendsStringsAndBytesOnlyWhenConnectedAndNotEmpty()
+        {
+            using var server = Serve(out int port);
+            using var unconnected = new SocketClient(1024);
+            Assert.Throws<SocketException>(() => unconnected.Send("[5]\r\nhello"));
+            using var client = ConnectTo(port);
+            var sent = new List<string>();
+            var sentOne = new SemaphoreSlim(0);
+            client.OnSent = e =>
+            {
+                lock (sent)
+                {
+                    sent.Add(Encoding.ASCII.GetString(e.Buffer, e.Offset, e.BytesTransferred));
+                }
+                sentOne.Release();
+            };
+
+            client.Send("[5]\r\nhello");
+            Assert.True(sentOne.Wait(Timeout));
+            client.Send(Encoding.ASCII.GetBytes("[3]\r\nabc"));
+            Assert.True(sentOne.Wait(Timeout));
+            client.Send(new byte[0]);
+
+            Assert.Equal(new List<string> { "[5]\r\nhello", "[3]\r\nabc" }, sent);
+        }
+
+        [Fact]
+        public void ClientReceivesWhatServerWritesBack()
+        {
+            using var server = Serve(out int port);
+            var received = new List<string>();
+
+            using var client = ConnectToReplyingServer(server, port, received);
+
+            Assert.Equal(new List<string> { "reply" }, received);
+        }
+
+        [Fact]
+        public void ClientDisconnectsAfterReceivingAndServerSeesIt()
+        {
+            using var server = Serve(out int port);
+            var serverSaw = new ManualResetEventSlim();
+            server.OnDisconnected = e => serverSaw.Set();
+            var received = new List<string>();
+            var client = ConnectToReplyingServer(server, port, received);
+            EndPoint disconnectedFrom = null;
+            client.OnDisconnected = endPoint => disconnectedFrom = endPoint;
+
+            client.Disconnect();
+            client.Dispose();
+
+            Assert.Equal(new IPEndPoint(IPAddress.Loopback, port), disconnectedFrom);
+            Assert.False(client.IsConnected());
+            Assert.True(client.Disposed);
+            Assert.True(serverSaw.Wait(Timeout));
+            Assert.Single(received);
+        }
+
+        [Fact]
+        public void DisposedServerFreesItsPortForANewServer()
+        {
+            Serve(out int port).Dispose();
+            using var server = new SocketServer("127.0.0.1", port);
+            var serverSaw = new ManualResetEventSlim();
+            server.OnConnect = endPoint => serverSaw.Set();
+
+            server.Start();
+            using var client = ConnectTo(port);
+
+            Assert.True(serverSaw.Wait(Timeout));
+        }
+    }
+}
