@@ -37,21 +37,29 @@ namespace CoreLibDaemon.Tests
         }
 
         /// <summary>
+        /// 记下每次传输的字节（按 ASCII），并发出信号
+        /// </summary>
+        private static Action<SocketAsyncEventArgs> Record(List<string> texts, SemaphoreSlim signal)
+        {
+            return e =>
+            {
+                lock (texts)
+                {
+                    texts.Add(Encoding.ASCII.GetString(e.Buffer, e.Offset, e.BytesTransferred));
+                }
+                signal.Release();
+            };
+        }
+
+        /// <summary>
         /// 服务端在收完一条消息后回复 "reply"，客户端记下收到的每一段
         /// </summary>
         private static SocketClient ConnectToReplyingServer(SocketServer server, int port, List<string> received)
         {
             server.OnReceiveComplete = e => e.AcceptSocket.Send(Encoding.ASCII.GetBytes("reply"));
-            var gotReply = new ManualResetEventSlim();
+            var gotReply = new SemaphoreSlim(0);
             var client = ConnectTo(port);
-            client.OnReceive = e =>
-            {
-                lock (received)
-                {
-                    received.Add(Encoding.ASCII.GetString(e.Buffer, e.Offset, e.BytesTransferred));
-                }
-                gotReply.Set();
-            };
+            client.OnReceive = Record(received, gotReply);
             client.Send("[5]\r\nhello");
             Assert.True(gotReply.Wait(Timeout));
             return client;
@@ -146,14 +154,7 @@ namespace CoreLibDaemon.Tests
             using var client = ConnectTo(port);
             var sent = new List<string>();
             var sentOne = new SemaphoreSlim(0);
-            client.OnSent = e =>
-            {
-                lock (sent)
-                {
-                    sent.Add(Encoding.ASCII.GetString(e.Buffer, e.Offset, e.BytesTransferred));
-                }
-                sentOne.Release();
-            };
+            client.OnSent = Record(sent, sentOne);
 
             client.Send("[5]\r\nhello");
             Assert.True(sentOne.Wait(Timeout));
