@@ -19,11 +19,17 @@ namespace CoreLibDaemon
         public Action<SocketAsyncEventArgs> OnDisconnected;
 
         private int bufferSize = 1024 * 32 - 1;
-		private int count = 0;
-		private int curTmp = 0;
-		private long curIndexTmp = 0;
-		private long totalLen = 0;
-		private byte[] byteTotal;
+
+        //每个连接各自的接收参数与解析状态
+        private class ReceiveEventArgs : SocketAsyncEventArgs
+        {
+            public int count = 0;
+            public int curTmp = 0;
+            public long curIndexTmp = 0;
+            public long totalLen = 0;
+            public byte[] byteTotal;
+        }
+
         public SocketServer(string ipAddress, int port){
             endPoint = new IPEndPoint(IPAddress.Parse(ipAddress), port);
             serverSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
@@ -72,7 +78,7 @@ namespace CoreLibDaemon
             if (OnConnect != null)
                 OnConnect(e.AcceptSocket.RemoteEndPoint);
 
-            receiveEventArgs = new SocketAsyncEventArgs();
+            receiveEventArgs = new ReceiveEventArgs();
             receiveEventArgs.SetBuffer(new byte[bufferSize], 0, bufferSize);
             receiveEventArgs.UserToken = e.AcceptSocket;
             receiveEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(receiveEventArgs_Completed);
@@ -82,21 +88,22 @@ namespace CoreLibDaemon
         }
 
         public void ProcessReceive( SocketAsyncEventArgs e ){
+            ReceiveEventArgs state = (ReceiveEventArgs)e;
             if(e.BytesTransferred > 0 && e.SocketError == SocketError.Success){
                 e.AcceptSocket = e.UserToken as Socket;
                 if(e.AcceptSocket.Available == 0){
                     StreamDataCheck(e);
-                    if(curIndexTmp == totalLen)
+                    if(state.curIndexTmp == state.totalLen)
                     {
                         if (OnReceiveComplete != null) {
                             OnReceiveComplete(e);
                         }
-                        Reset();
+                        Reset(e);
                     }
                 }else{
                 	StreamDataCheck(e);
                 }
-                count++;
+                state.count++;
                 if(!e.AcceptSocket.ReceiveAsync(e))
                 {
                     ProcessReceive(e);
@@ -106,48 +113,50 @@ namespace CoreLibDaemon
             }
         }
 
-        public void Reset(){
-        	count = -1;
-            curTmp = 0;
-            curIndexTmp = 0;
-            byteTotal = null;
+        public void Reset(SocketAsyncEventArgs e){
+            ReceiveEventArgs state = (ReceiveEventArgs)e;
+        	state.count = -1;
+            state.curTmp = 0;
+            state.curIndexTmp = 0;
+            state.byteTotal = null;
         }
 
         //数据流检查
         private void StreamDataCheck(SocketAsyncEventArgs e){
-    		if(count == 0){
+            ReceiveEventArgs state = (ReceiveEventArgs)e;
+    		if(state.count == 0){
                 //转换\解析器
     			string dataCountStr = Encoding.ASCII.GetString(e.Buffer,e.Offset,e.BytesTransferred);
                 var match = System.Text.RegularExpressions.Regex.Match(dataCountStr, @"[0-9]+");
                 int parsedLen;
-                totalLen = match.Success && int.TryParse(match.Value, out parsedLen) ? parsedLen : 0;
+                state.totalLen = match.Success && int.TryParse(match.Value, out parsedLen) ? parsedLen : 0;
 
                 //转换存储子节流
-                byteTotal = new byte[bufferSize];
-                int dataCountStrLen = totalLen.ToString().Length + 4;
+                state.byteTotal = new byte[bufferSize];
+                int dataCountStrLen = state.totalLen.ToString().Length + 4;
                 if(e.BytesTransferred > dataCountStrLen){
-                    Buffer.BlockCopy(e.Buffer,dataCountStrLen,byteTotal,0,e.BytesTransferred - dataCountStrLen);
-                    curTmp = e.BytesTransferred - dataCountStrLen;
-                    curIndexTmp = curTmp;
+                    Buffer.BlockCopy(e.Buffer,dataCountStrLen,state.byteTotal,0,e.BytesTransferred - dataCountStrLen);
+                    state.curTmp = e.BytesTransferred - dataCountStrLen;
+                    state.curIndexTmp = state.curTmp;
                     if(OnReceive != null){
-                        OnReceive(e,totalLen,byteTotal);
+                        OnReceive(e,state.totalLen,state.byteTotal);
                     }
-                    byteTotal = new byte[bufferSize];
+                    state.byteTotal = new byte[bufferSize];
                 }
     		}else{
-                if(count > 0){
-                    var difference = totalLen - curIndexTmp;
+                if(state.count > 0){
+                    var difference = state.totalLen - state.curIndexTmp;
                     if(difference == e.BytesTransferred){
-                        Buffer.BlockCopy(e.Buffer,e.Offset,byteTotal,0,(int)difference);
-                        curIndexTmp  += difference;
+                        Buffer.BlockCopy(e.Buffer,e.Offset,state.byteTotal,0,(int)difference);
+                        state.curIndexTmp  += difference;
                     }else{
-                        Buffer.BlockCopy(e.Buffer,e.Offset,byteTotal,0,e.BytesTransferred);
-                        curIndexTmp  += e.BytesTransferred;
+                        Buffer.BlockCopy(e.Buffer,e.Offset,state.byteTotal,0,e.BytesTransferred);
+                        state.curIndexTmp  += e.BytesTransferred;
                     }
                     if(OnReceive != null){
-                        OnReceive(e,totalLen,byteTotal);
+                        OnReceive(e,state.totalLen,state.byteTotal);
                     }
-                    byteTotal = new byte[bufferSize];
+                    state.byteTotal = new byte[bufferSize];
                 }
     		}
         }
@@ -157,11 +166,12 @@ namespace CoreLibDaemon
             if(e.SocketError == SocketError.Success){
                 string reqStr = "Hello world!";
                 byte[] byteReq = Encoding.ASCII.GetBytes(reqStr);
-                sendEventArgs.SetBuffer(byteReq, 0, bufferSize);
+                sendEventArgs = new SocketAsyncEventArgs();
+                sendEventArgs.SetBuffer(byteReq, 0, byteReq.Length);
                 sendEventArgs.UserToken = e.AcceptSocket;
                 sendEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(sendEventArgs_Completed);
-                if (!e.AcceptSocket.ReceiveAsync(e)){
-                    ProcessReceive(e);
+                if (!e.AcceptSocket.SendAsync(sendEventArgs)){
+                    sendEventArgs_Completed(this, sendEventArgs);
                 }
             }else{
             	CloseClient(e);
@@ -169,6 +179,7 @@ namespace CoreLibDaemon
         }
         public void sendEventArgs_Completed(object sender, SocketAsyncEventArgs e) {
             Console.WriteLine("send.");
+            e.Dispose();
         }
 
         //接收完毕回调
@@ -192,11 +203,12 @@ namespace CoreLibDaemon
         /// </summary>
         /// <param name="e"></param>
         public void CloseClient(SocketAsyncEventArgs e){
-            if (serverSocket != null){
-                if (serverSocket.Connected){
+            Socket clientSocket = e.UserToken as Socket;
+            if (clientSocket != null){
+                if (clientSocket.Connected){
                     try
                     {
-                        serverSocket.Shutdown(SocketShutdown.Both);
+                        clientSocket.Shutdown(SocketShutdown.Both);
                     }
                     catch (SocketException socketError)
                     {
@@ -208,13 +220,17 @@ namespace CoreLibDaemon
                     }
                     finally
                     {
-                        serverSocket.Close();
-                        serverSocket = null;
+                        clientSocket.Close();
                     }
+                }
+                else
+                {
+                    clientSocket.Close();
                 }
                 if (OnDisconnected != null){
                     OnDisconnected(e);
                 }
+                e.Dispose();
             }
         }
 
