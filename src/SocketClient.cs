@@ -28,6 +28,8 @@ namespace CoreLibDaemon
 
         private bool disposed = false;
 
+        private readonly object disconnectLock = new object();
+
         public SocketClient(int bufferSize)
         {
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -71,6 +73,8 @@ namespace CoreLibDaemon
                 return;
             }
 
+            sendArgs = new SocketAsyncEventArgs();
+            sendArgs.Completed += Send_Completed;
             sendArgs.SetBuffer(buffer, 0, buffer.Length);
             if (!socket.SendAsync(sendArgs))
             {
@@ -97,12 +101,21 @@ namespace CoreLibDaemon
             {
                 OnSent(e);
             }
+            e.Dispose();
         }
 
         private void Receive_Completed(object sender, SocketAsyncEventArgs e)
         {
             if (e.BytesTransferred == 0 || e.SocketError != SocketError.Success)
             {
+                //服务端关闭了连接；由本端 Disconnect 引起时已不再连接
+                lock (disconnectLock)
+                {
+                    if (IsConnected())
+                    {
+                        Disconnect();
+                    }
+                }
                 return;
             }
 
@@ -156,6 +169,12 @@ namespace CoreLibDaemon
         /// <param name="port"></param>
         public void Connect(IPAddress address, int port)
         {
+            if (socket == null)
+            {
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                connectArgs = new SocketAsyncEventArgs();
+                connectArgs.Completed += ConnectCompleted;
+            }
             endPoint = new IPEndPoint(address, port);
             connectArgs.RemoteEndPoint = endPoint;
             if (!socket.ConnectAsync(connectArgs))
@@ -169,12 +188,16 @@ namespace CoreLibDaemon
         /// </summary>
         public void Disconnect()
         {
-            if (IsConnected())
+            lock (disconnectLock)
             {
-                socket.Shutdown(SocketShutdown.Both);
-                socket.Close();
-                socket = null;
-                connectArgs = null;
+                if (IsConnected())
+                {
+                    socket.Shutdown(SocketShutdown.Both);
+                    socket.Close();
+                    socket = null;
+                    connectArgs.Dispose();
+                    connectArgs = null;
+                }
             }
 
             if (OnDisconnected != null)
@@ -185,7 +208,7 @@ namespace CoreLibDaemon
 
         ~SocketClient()
         {
-            Dispose();
+            Dispose(false);
         }
 
         #region IDisposable
