@@ -114,6 +114,35 @@ namespace CoreLibDaemon.Tests
         }
 
         [Fact]
+        public void ServerKeepsTheMessagesOfTwoClientsApart()
+        {
+            using var server = Serve(out int port);
+            var totals = new List<long>();
+            var readOne = new SemaphoreSlim(0);
+            var completed = new SemaphoreSlim(0);
+            server.OnReceive = (e, total, bytes) =>
+            {
+                lock (totals)
+                {
+                    totals.Add(total);
+                }
+                readOne.Release();
+            };
+            server.OnReceiveComplete = e => completed.Release();
+            using var first = ConnectTo(port);
+            using var second = ConnectTo(port);
+
+            first.Send("[5]\r\nhe");
+            Assert.True(readOne.Wait(Timeout));
+            second.Send("[3]\r\nabc");
+            Assert.True(completed.Wait(Timeout));
+            first.Send("llo");
+            Assert.True(completed.Wait(Timeout));
+
+            Assert.Equal(new List<long> { 5, 3, 5 }, totals);
+        }
+
+        [Fact]
         public void ServerReassemblesMessageLongerThanItsBuffer()
         {
             using var server = Serve(out int port);
@@ -163,6 +192,13 @@ namespace CoreLibDaemon.Tests
             client.Send(new byte[0]);
 
             Assert.Equal(new List<string> { "[5]\r\nhello", "[3]\r\nabc" }, sent);
+
+            // 第一次发送尚未完成时再次发送
+            client.Send("[16777216]\r\n" + new string('x', 16777216));
+            client.Send("[3]\r\nabc");
+            Assert.True(sentOne.Wait(Timeout));
+            Assert.True(sentOne.Wait(Timeout));
+            Assert.Equal(4, sent.Count);
         }
 
         [Fact]
@@ -172,8 +208,13 @@ namespace CoreLibDaemon.Tests
             var received = new List<string>();
 
             using var client = ConnectToReplyingServer(server, port, received);
+            var gotHello = new SemaphoreSlim(0);
+            client.OnReceive = Record(received, gotHello);
+            server.OnReceiveComplete = e => server.ProcessSend(e);
+            client.Send("[3]\r\nabc");
 
-            Assert.Equal(new List<string> { "reply" }, received);
+            Assert.True(gotHello.Wait(Timeout));
+            Assert.Equal(new List<string> { "reply", "Hello world!" }, received);
         }
 
         [Fact]
@@ -195,6 +236,30 @@ namespace CoreLibDaemon.Tests
             Assert.True(client.Disposed);
             Assert.True(serverSaw.Wait(Timeout));
             Assert.Single(received);
+        }
+
+        [Fact]
+        public void EachSideClosesWhenThePeerCloses()
+        {
+            using var server = Serve(out int port);
+            var serverSaw = new ManualResetEventSlim();
+            server.OnDisconnected = e => serverSaw.Set();
+            using var peer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            peer.ReceiveTimeout = (int)Timeout.TotalMilliseconds;
+            peer.Connect(IPAddress.Loopback, port);
+            peer.Shutdown(SocketShutdown.Send);
+            Assert.True(serverSaw.Wait(Timeout));
+            Assert.Equal(0, peer.Receive(new byte[1]));
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var client = ConnectTo(((IPEndPoint)listener.LocalEndpoint).Port);
+            var clientSaw = new ManualResetEventSlim();
+            client.OnDisconnected = endPoint => clientSaw.Set();
+            listener.AcceptSocket().Close();
+            listener.Stop();
+            Assert.True(clientSaw.Wait(Timeout));
+            Assert.False(client.IsConnected());
         }
 
         [Fact]
