@@ -124,7 +124,14 @@ namespace CoreLibDaemon
                 OnReceive(e);
             }
 
-            StartReceive(e);
+            //OnReceive 中或另一线程可能已断开，不再接收
+            lock (disconnectLock)
+            {
+                if (IsConnected())
+                {
+                    StartReceive(e);
+                }
+            }
         }
 
         /// <summary>

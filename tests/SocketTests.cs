@@ -228,7 +228,10 @@ namespace CoreLibDaemon.Tests
             EndPoint disconnectedFrom = null;
             client.OnDisconnected = endPoint => disconnectedFrom = endPoint;
 
-            client.Disconnect();
+            // 在收到回复的回调中断开
+            client.OnReceive = e => client.Disconnect();
+            client.Send("[3]\r\nabc");
+            Assert.True(serverSaw.Wait(Timeout));
             client.Dispose();
 
             Assert.Equal(new IPEndPoint(IPAddress.Loopback, port), disconnectedFrom);
